@@ -1,8 +1,6 @@
-// The start: plays ROUNDS with BepInEx in a console. It builds the game's objects, loads Unbound and
-// then Reconnect as BepInEx would, and runs the commands read from standard input, one a line, with
-// frames between them. Remote players are the server's simulated actors.
+// The start: builds the game's objects, loads Unbound and then Reconnect as BepInEx would, and runs
+// the commands on standard input, with frames between them. Remote players are the server's actors.
 using System;
-using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text.Json;
@@ -23,14 +21,12 @@ public static class Program
     private static GameObject bepInEx;
     private static string room;
 
-    public static void Main() => Run(Console.In);
-
-    public static void Run(TextReader commands)
+    public static void Main()
     {
         BuildWorld();
         bepInEx = new GameObject("BepInEx_Manager");
         foreach (Type plugin in new[] { typeof(Unbound), typeof(ReconnectPlugin) }) Load(plugin);
-        for (string line; (line = commands.ReadLine()) != null;)
+        for (string line; (line = Console.ReadLine()) != null;)
         {
             string[] a = line.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
             if (a.Length == 0 || a[0].StartsWith("#")) continue;
@@ -47,13 +43,12 @@ public static class Program
     private static void Load(Type plugin)
     {
         var loaded = UnityEngine.Object.FindObjectsOfType<BaseUnityPlugin>().Select(p => p.GetType().GetCustomAttribute<BepInPlugin>().GUID);
-        bool missing = plugin.GetCustomAttributes<BepInDependency>()
-            .Any(d => d.Flags == BepInDependency.DependencyFlags.HardDependency && !loaded.Contains(d.DependencyGUID));
-        var processes = plugin.GetCustomAttributes<BepInProcess>().Select(p => p.ProcessName).ToList();
-        if (missing || processes.Count > 0 && !processes.Contains("Rounds.exe"))
-            Console.WriteLine("BepInEx: skipping " + plugin.Name);
-        else
+        var processes = plugin.GetCustomAttributes<BepInProcess>().Select(p => p.ProcessName);
+        if (plugin.GetCustomAttributes<BepInDependency>().All(d => d.Flags != BepInDependency.DependencyFlags.HardDependency || loaded.Contains(d.DependencyGUID)) &&
+            processes.DefaultIfEmpty("Rounds.exe").Contains("Rounds.exe"))
             bepInEx.AddComponent(plugin);
+        else
+            Console.WriteLine("BepInEx: skipping " + plugin.Name);
     }
 
     private static void BuildWorld()
@@ -87,7 +82,6 @@ public static class Program
             players.Add(player);
             return character;
         };
-        PhotonNetwork.ConnectUsingSettings();
     }
 
     private static void Do(string[] a)
@@ -149,13 +143,11 @@ public static class Program
         }
     }
 
-    /// <summary>JSON as Photon carries it: the outer array is object[], inner ones string[] or int[].</summary>
+    /// <summary>JSON as Photon carries it here: the outer array is object[], inner ones string[] or int[].</summary>
     private static object Decode(JsonElement e, bool outer) => e.ValueKind switch
     {
-        JsonValueKind.Array when outer => e.EnumerateArray().Select(x => Decode(x, false)).ToArray(),
-        JsonValueKind.Array when e.EnumerateArray().Any(x => x.ValueKind == JsonValueKind.String) =>
-            e.EnumerateArray().Select(x => x.GetString()).ToArray(),
-        JsonValueKind.Array => e.EnumerateArray().Select(x => x.GetInt32()).ToArray(),
+        JsonValueKind.Array => outer ? e.EnumerateArray().Select(x => Decode(x, false)).ToArray()
+            : e.EnumerateArray().Any(x => x.ValueKind == JsonValueKind.String) ? e.Deserialize<string[]>() : e.Deserialize<int[]>(),
         JsonValueKind.String => e.GetString(),
         JsonValueKind.Number => e.GetInt32(),
         _ => null,
@@ -164,20 +156,18 @@ public static class Program
     private static void Status()
     {
         Room r = PhotonNetwork.CurrentRoom;
-        Console.WriteLine(r == null
-            ? $"not in a room ({PhotonNetwork.NetworkClientState})"
-            : $"room {r.Name} ttl {r.PlayerTtl} publishUserId {r.PublishUserId} me {PhotonNetwork.LocalPlayer.ActorNumber} " +
-              $"master {r.MasterClientId} actors {string.Join(",", r.Players.Values.Select(p => p.ActorNumber + (p.IsInactive ? "(inactive)" : "")))}");
-        Console.WriteLine($"user {PhotonNetwork.NetworkingClient.UserId}");
+        IGameModeHandler mode = GameModeManager.CurrentHandler;
+        ReconnectManager m = ReconnectManager.Instance;
+        Console.WriteLine((r == null ? "not in a room" : $"room {r.Name} ttl {r.Options.PlayerTtl} publishUserId {r.Options.PublishUserId} " +
+            $"me {PhotonNetwork.LocalPlayer.ActorNumber} master {r.MasterClientId} actors " +
+            string.Join(",", r.Players.Values.Select(p => p.ActorNumber + (p.IsInactive ? "(inactive)" : "")))) +
+            $"\nuser {PhotonNetwork.NetworkingClient.UserId}\nmode {GameModeManager.CurrentHandlerID} score " +
+            string.Join(" ", new[] { 0, 1 }.Select(t => $"team{t}={mode?.GetTeamScore(t).points}/{mode?.GetTeamScore(t).rounds}")) +
+            $"\nmap {MapManager.instance.currentLevelID} {MapManager.instance.currentMap} playing {GameManager.instance.isPlaying}" +
+            $"\npaused {m.IsPaused} timeScale {Time.timeScale} TimeHandler {TimeHandler.timeScale} waiting " +
+            string.Join(",", Enumerable.Range(1, 9).Where(m.IsWaitingFor)));
         foreach (var p in PlayerManager.instance.players)
             Console.WriteLine($"player actor {p.data.view.OwnerActorNr} id {p.playerID} team {p.teamID} cards " +
                               string.Join(",", p.data.currentCards.Select(c => c.cardName)));
-        IGameModeHandler mode = GameModeManager.CurrentHandler;
-        Console.WriteLine($"mode {GameModeManager.CurrentHandlerID} score " +
-                          string.Join(" ", Enumerable.Range(0, 2).Select(t => $"team{t}={mode?.GetTeamScore(t).points}/{mode?.GetTeamScore(t).rounds}")));
-        Console.WriteLine($"map {MapManager.instance.currentLevelID} {MapManager.instance.currentMap} playing {GameManager.instance.isPlaying}");
-        ReconnectManager m = ReconnectManager.Instance;
-        Console.WriteLine($"paused {m.IsPaused} timeScale {Time.timeScale} TimeHandler {TimeHandler.timeScale} waiting " +
-                          string.Join(",", Enumerable.Range(1, 9).Where(m.IsWaitingFor)));
     }
 }

@@ -1,6 +1,5 @@
-// Stand-in for BepInEx, the plug-in loader, which no registry serves: the plug-in attributes,
-// BaseUnityPlugin with Logger and Config, and a ConfigFile that reads BepInEx/config/<GUID>.cfg
-// (Key = Value under [Section]) from the game folder (the current directory) when it is present.
+// Stand-in for BepInEx, the plug-in loader (none is served): plug-in attributes, logging, and a
+// ConfigFile that reads BepInEx/config/<GUID>.cfg in the game's folder, the current directory.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -11,36 +10,23 @@ using BepInEx.Logging;
 
 namespace BepInEx
 {
-    [AttributeUsage(AttributeTargets.Class)]
-    public class BepInPlugin : Attribute
+    public class BepInPlugin(string GUID, string Name, string Version) : Attribute
     {
-        public string GUID, Name, Version;
-        public BepInPlugin(string GUID, string Name, string Version)
-        {
-            this.GUID = GUID;
-            this.Name = Name;
-            this.Version = Version;
-        }
+        public string GUID = GUID, Name = Name, Version = Version;
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInDependency : Attribute
+    public class BepInDependency(string DependencyGUID, BepInDependency.DependencyFlags Flags) : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID;
-        public DependencyFlags Flags;
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        {
-            this.DependencyGUID = DependencyGUID;
-            this.Flags = Flags;
-        }
+        public string DependencyGUID = DependencyGUID;
+        public DependencyFlags Flags = Flags;
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
-    public class BepInProcess : Attribute
+    public class BepInProcess(string ProcessName) : Attribute
     {
-        public string ProcessName;
-        public BepInProcess(string ProcessName) => this.ProcessName = ProcessName;
+        public string ProcessName = ProcessName;
     }
 
     public abstract class BaseUnityPlugin : UnityEngine.MonoBehaviour
@@ -59,14 +45,11 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public class ManualLogSource
+    public class ManualLogSource(string sourceName)
     {
-        private readonly string source;
-        public ManualLogSource(string sourceName) => source = sourceName;
-        public void LogInfo(object data) => Log("Info", data);
-        public void LogWarning(object data) => Log("Warning", data);
-        public void LogError(object data) => Log("Error", data);
-        private void Log(string level, object data) => Console.WriteLine($"[{level}:{source}] {data}");
+        public void LogInfo(object data) => Console.WriteLine($"[Info:{sourceName}] {data}");
+        public void LogWarning(object data) => Console.WriteLine($"[Warning:{sourceName}] {data}");
+        public void LogError(object data) => Console.WriteLine($"[Error:{sourceName}] {data}");
     }
 }
 
@@ -74,25 +57,25 @@ namespace BepInEx.Configuration
 {
     public class ConfigFile
     {
-        private readonly Dictionary<string, string> values = new Dictionary<string, string>();
+        private readonly Dictionary<string, string> values = new();
 
         public ConfigFile(string path)
         {
-            if (!File.Exists(path)) return;
             string section = "";
-            foreach (string raw in File.ReadAllLines(path))
+            foreach (string raw in File.Exists(path) ? File.ReadAllLines(path) : [])
             {
                 string line = raw.Trim();
                 int eq = line.IndexOf('=');
-                if (line.StartsWith("[")) section = line.Trim('[', ']');
-                else if (eq > 0 && !line.StartsWith("#"))
-                    values[section + "." + line.Substring(0, eq).Trim()] = line.Substring(eq + 1).Trim();
+                if (line.StartsWith('[')) section = line.Trim('[', ']');
+                else if (eq > 0 && !line.StartsWith('#'))
+                    values[section + "." + line[..eq].Trim()] = line[(eq + 1)..].Trim();
             }
         }
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
             Bind(section, key, defaultValue, new ConfigDescription(description));
 
+        /// <summary>A value out of the acceptable range is clamped into it.</summary>
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
             object value = values.TryGetValue(section + "." + key, out string text)
@@ -107,11 +90,9 @@ namespace BepInEx.Configuration
         public T Value { get; set; }
     }
 
-    public class ConfigDescription
+    public class ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
     {
-        public readonly AcceptableValueBase AcceptableValues;
-        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) =>
-            AcceptableValues = acceptableValues;
+        public readonly AcceptableValueBase AcceptableValues = acceptableValues;
     }
 
     public abstract class AcceptableValueBase
@@ -119,16 +100,9 @@ namespace BepInEx.Configuration
         public abstract object Clamp(object value);
     }
 
-    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    public class AcceptableValueRange<T>(T minValue, T maxValue) : AcceptableValueBase where T : IComparable
     {
-        private readonly T min, max;
-        public AcceptableValueRange(T minValue, T maxValue)
-        {
-            min = minValue;
-            max = maxValue;
-        }
-
         public override object Clamp(object value) =>
-            min.CompareTo(value) > 0 ? min : max.CompareTo(value) < 0 ? max : value;
+            minValue.CompareTo(value) > 0 ? minValue : maxValue.CompareTo(value) < 0 ? maxValue : value;
     }
 }

@@ -1,6 +1,5 @@
-// Stand-in for ROUNDS' own classes (the game, which no registry serves): players and their cards,
-// card picks, maps, the match state, the time scale, the game's Photon callbacks and Steam's state.
-// Only what the plug-in and the host reach; nothing is drawn.
+// Stand-in for ROUNDS' own classes (the game; none is served): players, cards, maps, the match,
+// the time scale, the game's Photon callbacks and Steam's state. Nothing is drawn.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,7 +10,7 @@ using UnityEngine;
 public class PlayerManager : MonoBehaviour
 {
     public static PlayerManager instance;
-    public List<Player> players = new List<Player>();
+    public List<Player> players = new();
     public bool playersSimulated;
     private void Awake() => instance = this;
     public void SetPlayersSimulated(bool simulated) => playersSimulated = simulated;
@@ -31,7 +30,7 @@ public class Player : MonoBehaviour
 public class CharacterData : MonoBehaviour
 {
     public PhotonView view;
-    public List<CardInfo> currentCards = new List<CardInfo>();
+    public List<CardInfo> currentCards = new();
 }
 
 public class CardInfo : MonoBehaviour

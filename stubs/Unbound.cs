@@ -41,7 +41,7 @@ namespace UnboundLib.GameModes
 
         private class Handler : IGameModeHandler
         {
-            private readonly Dictionary<int, TeamScore> scores = new Dictionary<int, TeamScore>();
+            private readonly Dictionary<int, TeamScore> scores = new();
             public TeamScore GetTeamScore(int teamID) => scores.GetValueOrDefault(teamID);
             public void SetTeamScore(int teamID, TeamScore score) => scores[teamID] = score;
         }
