@@ -45,7 +45,7 @@ namespace Reconnect
         private LoadBalancingClient client;
 
         internal bool IsPaused =>
-            ReconnectPlugin.PauseWhileWaiting.Value && (waiting.Count > 0 || LocalReconnecting);
+            ReconnectPlugin.PauseWhileWaiting.Value && waiting.Count > 0 || LocalReconnecting;
 
         private void Awake() => Instance = this;
 

@@ -92,7 +92,8 @@ namespace BepInEx.Configuration
 
     public class ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
     {
-        public readonly AcceptableValueBase AcceptableValues = acceptableValues;
+        public readonly string Description = description;
+    public readonly AcceptableValueBase AcceptableValues = acceptableValues;
     }
 
     public abstract class AcceptableValueBase
