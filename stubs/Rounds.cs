@@ -88,7 +88,7 @@ public class TimeHandler : MonoBehaviour
     private void Update()
     {
         timeScale = 1f;
-        deltaTime = Time.unscaledDeltaTime;
+        deltaTime = Time.deltaTime;
         fixedDeltaTime = 0.02f;
         Time.timeScale = timeScale;
     }

@@ -106,7 +106,7 @@ public class MonoBehaviour : Component
 public static class Time
 {
     public static float timeScale = 1f;
-    public static float time, deltaTime, unscaledTime, unscaledDeltaTime;
+    public static float deltaTime, unscaledTime, unscaledDeltaTime;
 }
 
 /// <summary>The host's side of the frame loop; Unity itself has no such class.</summary>
@@ -121,7 +121,6 @@ public static class Engine
         Time.unscaledDeltaTime = seconds;
         Time.unscaledTime += seconds;
         Time.deltaTime = seconds * Time.timeScale;
-        Time.time += Time.deltaTime;
         foreach (MonoBehaviour b in Live())
         {
             if (!b.started) { b.started = true; b.Send("Start"); }
