@@ -26,7 +26,7 @@ namespace Reconnect
         private static readonly FieldInfo InRoomTargetsField =
             AccessTools.Field(typeof(LoadBalancingClient), "InRoomCallbackTargets");
 
-        private static ReconnectManager M => ReconnectManager.Instance;
+        private static ReconnectManager Manager => ReconnectManager.Instance;
 
         /// <summary>
         /// Any target whose type namespace starts with "Photon" counts as Photon's own. A null
@@ -128,15 +128,15 @@ namespace Reconnect
             /// </summary>
             private static bool Prefix(IEnumerable<IInRoomCallbacks> __instance, Photon.Realtime.Player otherPlayer)
             {
-                if (M == null || otherPlayer == null) return true;
+                if (Manager == null || otherPlayer == null) return true;
 
                 if (otherPlayer.IsInactive)
                 {
                     // With no match running, or for an abandoned player, the leave goes through
                     // normally.
-                    if (ReconnectManager.MatchActiveSnapshot && !M.IsAbandoned(otherPlayer))
+                    if (ReconnectManager.MatchActiveSnapshot && !Manager.IsAbandoned(otherPlayer))
                     {
-                        M.OnRemoteInactive(otherPlayer);
+                        Manager.OnRemoteInactive(otherPlayer);
                         Dispatch(__instance, t => t.OnPlayerLeftRoom(otherPlayer), photonInternalOnly: true);
                         return false;
                     }
@@ -144,8 +144,8 @@ namespace Reconnect
                 }
 
                 // Voluntary leave while we have them marked as reconnecting.
-                if (M.IsWaitingFor(otherPlayer.ActorNumber))
-                    M.OnRemoteFinalLeave(otherPlayer);
+                if (Manager.IsWaitingFor(otherPlayer.ActorNumber))
+                    Manager.OnRemoteFinalLeave(otherPlayer);
                 return true;
             }
         }
@@ -162,18 +162,18 @@ namespace Reconnect
             /// </summary>
             private static bool Prefix(IEnumerable<IInRoomCallbacks> __instance, Photon.Realtime.Player newPlayer)
             {
-                if (M == null || newPlayer == null) return true;
-                if (!M.IsWaitingFor(newPlayer.ActorNumber) && !newPlayer.HasRejoined) return true;
+                if (Manager == null || newPlayer == null) return true;
+                if (!Manager.IsWaitingFor(newPlayer.ActorNumber) && !newPlayer.HasRejoined) return true;
 
                 Dispatch(__instance, t => t.OnPlayerEnteredRoom(newPlayer), photonInternalOnly: true);
                 // An abandoned player is kicked by the master client. Other clients just suppress
                 // the entry.
-                if (M.IsAbandoned(newPlayer))
+                if (Manager.IsAbandoned(newPlayer))
                 {
                     if (PhotonNetwork.IsMasterClient) PhotonNetwork.CloseConnection(newPlayer);
                     return false;
                 }
-                M.OnRemoteRejoined(newPlayer);
+                Manager.OnRemoteRejoined(newPlayer);
                 return false;
             }
         }
@@ -191,10 +191,10 @@ namespace Reconnect
                 if (ReconnectManager.PreserveRoomState) return false;
                 // An unintended leave during a live online match starts a local reconnect instead
                 // of cleanup.
-                if (M != null && !ReconnectManager.IntentionalLeave &&
+                if (Manager != null && !ReconnectManager.IntentionalLeave &&
                     ReconnectManager.MatchActiveSnapshot && !PhotonNetwork.OfflineMode)
                 {
-                    M.BeginLocalReconnect();
+                    Manager.BeginLocalReconnect();
                     return false;
                 }
                 return true;
@@ -281,13 +281,13 @@ namespace Reconnect
 
             private static bool Prefix(IEnumerable<IMatchmakingCallbacks> __instance)
             {
-                if (M == null) return true;
+                if (Manager == null) return true;
 
                 // The game's targets do not see the rejoin, and the manager takes over instead.
                 if (ReconnectManager.LocalReconnecting)
                 {
                     Dispatch(__instance, t => t.OnJoinedRoom(), photonInternalOnly: true);
-                    M.OnLocalRejoined();
+                    Manager.OnLocalRejoined();
                     return false;
                 }
 
@@ -296,7 +296,7 @@ namespace Reconnect
                     (ReconnectManager.LateRejoinPending || ReconnectManager.RoomSaysMatchInProgress()))
                 {
                     Dispatch(__instance, t => t.OnJoinedRoom(), photonInternalOnly: true);
-                    M.BeginLateRejoin();
+                    Manager.BeginLateRejoin();
                     return false;
                 }
                 ReconnectManager.LateRejoinPending = false;
@@ -316,7 +316,7 @@ namespace Reconnect
                 // the game.
                 if (ReconnectManager.LocalReconnecting)
                 {
-                    M?.OnLocalRejoinFailed(returnCode, message);
+                    Manager?.OnLocalRejoinFailed(returnCode, message);
                     return false;
                 }
 
@@ -406,7 +406,7 @@ namespace Reconnect
             /// </summary>
             private static void Postfix()
             {
-                if (M == null || !M.IsPaused) return;
+                if (Manager == null || !Manager.IsPaused) return;
                 TimeHandler.timeScale = 0f;
                 TimeHandler.deltaTime = 0f;
                 TimeHandler.fixedDeltaTime = 0f;
