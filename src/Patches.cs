@@ -349,7 +349,7 @@ namespace Reconnect
                     return true;
 
                 // Try only once per room.
-                if (returnCode == 32758 || rejoinTriedFor == missed) return true;
+                if (returnCode == ErrorCode.GameDoesNotExist || rejoinTriedFor == missed) return true;
                 // Recorded before the attempt, so a second failure for the same room falls through
                 // to the game.
                 rejoinTriedFor = missed;

@@ -12,6 +12,8 @@ public enum ClientState { Disconnected, ConnectedToMasterServer, Joining, Joined
 public enum DisconnectCause { ClientTimeout, DisconnectByClientLogic }
 public enum ReceiverGroup { Others, All, MasterClient }
 
+public static class ErrorCode { public const short GameDoesNotExist = 32758; }
+
 public class AuthenticationValues
 {
     public string UserId;
@@ -275,7 +277,7 @@ public static class PhotonServer
     public static short Join(string room, string userId, LoadBalancingClient client, bool rejoin, out Actor actor)
     {
         actor = null;
-        if (!Rooms.TryGetValue(room, out ServerRoom r)) return 32758;
+        if (!Rooms.TryGetValue(room, out ServerRoom r)) return ErrorCode.GameDoesNotExist;
         Actor a = r.Actors.FirstOrDefault(x => x.UserId == userId);
         if (!rejoin && a != null) return 32749;
         if (rejoin && a?.Inactive != true) return 32748;
