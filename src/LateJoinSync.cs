@@ -141,10 +141,9 @@ namespace Reconnect
                 if (p == null || string.IsNullOrEmpty(cards[i])) continue;
                 foreach (string key in cards[i].Split('\n'))
                 {
-                    string k = key;
                     // Each card gets its own Try, so one unknown or failing card does not block
                     // the rest of that hand.
-                    Try("card " + k, () => GiveCard(p, k));
+                    Try("card " + key, () => GiveCard(p, key));
                 }
             }
 
