@@ -2,7 +2,6 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HarmonyLib;
-using BepInDependency = BepInEx.BepInDependency;
 
 namespace Reconnect
 {
