@@ -69,17 +69,17 @@ namespace Reconnect
         /// This is a coroutine spread over several frames. Each step runs inside Try, so one
         /// failing step does not stop the ones after it.
         /// </summary>
-        internal static IEnumerator Apply(object[] d)
+        internal static IEnumerator Apply(object[] payload)
         {
-            string modeId = (string)d[0];
-            int levelId = (int)d[1];
-            int[] actors = (int[])d[2];
-            int[] pids = (int[])d[3];
-            int[] tids = (int[])d[4];
-            string[] cards = (string[])d[5];
-            int[] teams = (int[])d[6];
-            int[] points = (int[])d[7];
-            int[] rounds = (int[])d[8];
+            string modeId = (string)payload[0];
+            int levelId = (int)payload[1];
+            int[] actors = (int[])payload[2];
+            int[] pids = (int[])payload[3];
+            int[] tids = (int[])payload[4];
+            string[] cards = (string[])payload[5];
+            int[] teams = (int[])payload[6];
+            int[] points = (int[])payload[7];
+            int[] rounds = (int[])payload[8];
 
             // 1. The returning player may not have loaded the game mode yet.
             Try("game mode", () =>
